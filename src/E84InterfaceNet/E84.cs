@@ -445,6 +445,40 @@ namespace E84ApiNet
         /// 是否需要等待就绪信号，默认all false.
         /// </summary>
         /// <param name="bNeedWait"></param>
+        public CResult SetNeedWaitReadySignal(bool bNeedWait)
+        {
+            CResultByC pRC = new CResultByC();
+            CInterface.NORDATOR_E84SetNeedWaitReadySignal(m_pE84, bNeedWait, out pRC);
+            return new CResult(pRC);
+        }
+
+        /// <summary>
+        /// 设置是否有晶圆的模式
+        /// 0:软件控制 1:感应器
+        /// </summary>
+        /// <param name="nMode"></param>
+        public void SetHaveCarrierSignalMode(int nMode)
+        {
+            CInterface.NORDATOR_E84SetHaveCarrierSignalMode(m_pE84, nMode);
+        }
+
+        /// <summary>
+        /// 急停信号模式
+        /// 0:手动 1:感应器
+        ///  在实际的AMHS系统中，每个Load Port有单独的设备急停信号，总系统的急停信号独立
+        ///  这种情况下，设备急停请选择感应器模式，系统的急停请选择手动模式
+        ///  当任意一个感应器有效都会显示为急停
+        /// </summary>
+        /// <param name="nMode"></param>
+        public void SetEmergencyStopSignalMode(int nMode)
+        {
+            CInterface.NORDATOR_E84SetEmergencyStopSignalMode(m_pE84, nMode);
+        }
+
+        /// <summary>
+        /// 是否需要等待就绪信号，默认all false.
+        /// </summary>
+        /// <param name="bNeedWait"></param>
         public CResult GetNeedWaitReadySignal(out bool bNeedWait)
         {
             bool bState = false;
@@ -511,6 +545,24 @@ namespace E84ApiNet
         public void SetLoadPortIsHaveCarrierCallback(OnE84LoadPortIsHaveCarrierCallback pCallback)
         {
             m_pIsHaveCarrierCallback = pCallback;
+        }
+
+        /// <summary>
+        /// Load Port设置是否急停回调
+        /// </summary>
+        /// <param name="pCallback"></param>
+        public void SetLoadPortEmergencyStopCallback(OnE84LoadPortEmergencyStopCallback pCallback)
+        {
+            m_pLoadPortEmergencyStopCallback = pCallback;
+        }
+
+        /// <summary>
+        /// Load Port等待就绪信号回调
+        /// </summary>
+        /// <param name="pCallback"></param>
+        public void SetLoadPortWaitReadyCallback(OnE84LoadPortWaitReadyCallback pCallback)
+        {
+            m_pLoadPortWaitReadyCallback = pCallback;
         }
 
         /// <summary>
