@@ -761,7 +761,7 @@ namespace E84Interface
         /// <summary>
         /// 结果描述内容
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 200, ArraySubType = UnmanagedType.LPStr)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 200, ArraySubType = UnmanagedType.U1)]
         public byte[] pText;
     }
 

@@ -41,7 +41,7 @@ namespace E84ApiNet
         /// </summary>
         /// <returns></returns>
         [Description("序列化结果，成功为空字符串")]
-        public String ToString()
+        public override String ToString()
         {
             if (bSuccess)
             {

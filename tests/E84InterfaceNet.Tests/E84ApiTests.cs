@@ -116,6 +116,7 @@ namespace E84InterfaceNet.Tests
             CResult pR = pApi.Init("no.such.address");
             Assert.False(pR.bSuccess);
             Assert.StartsWith("错误，代码：" + pR.nCode + "，描述：", pR.ToString());
+            Assert.Equal(pR.ToString(), $"{pR}");
             Assert.NotEqual(0, pR.nCode);
         }
 
