@@ -421,7 +421,7 @@ namespace E84ApiNet
         /// <returns></returns>
         public CResult GetLoadUnloadState(out E84_LOAD_UNLOAD_STATE nState)
         {
-            int nInt = 0; ;
+            int nInt = 0;
             CResultByC pRC = new CResultByC();
             CInterface.NORDATOR_E84GetLoadUnloadState(m_pE84, ref nInt, out pRC);
             nState = (E84_LOAD_UNLOAD_STATE)nInt;
