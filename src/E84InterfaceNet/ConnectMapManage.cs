@@ -56,8 +56,7 @@ namespace E84Interface
         }
         private long GetKey()
         {
-            long key = Instance().GetOnlyKey();
-            return key;
+            return Instance().GetOnlyKey();
         }
         private long GetOnlyKey()
         {
@@ -65,8 +64,7 @@ namespace E84Interface
             {
                 System.Threading.Interlocked.Exchange(ref m_nKey, 1);
             }
-            long m_Key = System.Threading.Interlocked.Add(ref m_nKey, 1);
-            return m_Key;
+            return System.Threading.Interlocked.Add(ref m_nKey, 1);
         }
         public static ConnectMapManage Instance()
         {
